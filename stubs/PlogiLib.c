@@ -73,7 +73,13 @@ static void record(void)
     if (!gen_running || !ana_running)
         return;
     for (c = 0; c < gen_ch && c < ANA_CH; c++)
-        memcpy(captured[c], gen_memory[c], gen_samples < ANA_SAMPLES ? gen_samples : ANA_SAMPLES);
+        memcpy(captured[c], gen_memory[c], clamp(gen_samples, ANA_SAMPLES));
+}
+
+/* DataArray is the program's byte[8, 32, 262144], one block laid out [page][channel][sample]. */
+static unsigned char *channel_data(unsigned char *DataArray, int Page, int c)
+{
+    return DataArray + ((size_t)Page * MAX_CH + c) * MAX_SAMPLES;
 }
 
 int GetLibVersion(void)
@@ -175,7 +181,6 @@ int CheckProperty(int USBProductID, ModulePropertySet *ModuleProperty, PagePrope
     return 0;
 }
 
-/* DataArray is the program's byte[8, 32, 262144], one block laid out [page][channel][sample]. */
 int SendGenData(int Page, int HardInfo0, PagePropertySet *PageProperty, unsigned char *DataArray)
 {
     int c, channels, samples;
@@ -187,7 +192,7 @@ int SendGenData(int Page, int HardInfo0, PagePropertySet *PageProperty, unsigned
     channels = clamp(PageProperty->CHCount[Page], GEN_CH);
     samples = clamp(PageProperty->DataCount[Page], GEN_SAMPLES);
     for (c = 0; c < channels; c++)
-        memcpy(gen_memory[c], DataArray + ((size_t)Page * MAX_CH + c) * MAX_SAMPLES, samples);
+        memcpy(gen_memory[c], channel_data(DataArray, Page, c), samples);
     gen_ch = channels;
     gen_samples = samples;
     return 0;
@@ -209,6 +214,6 @@ int ReadLogiData(int Page, int USBProductID, int HardInfo0, int Status0, const c
     channels = clamp(PageProperty->CHCount[Page], ANA_CH);
     samples = clamp(PageProperty->DataCount[Page], ANA_SAMPLES);
     for (c = 0; c < channels; c++)
-        memcpy(DataArray + ((size_t)Page * MAX_CH + c) * MAX_SAMPLES, captured[c], samples);
+        memcpy(channel_data(DataArray, Page, c), captured[c], samples);
     return 0;
 }
